@@ -157,7 +157,7 @@ namespace Ixdalin.Ace.EventPublisher
             sb.AppendFormat("AutoReconnect: {0}", EventReceiverOptions.AutoReconnect).AppendLine();
             sb.AppendFormat("ReconnectPause: {0}s",
                 EventReceiverOptions.ReconnectPause?.TotalSeconds.ToString(CultureInfo.InvariantCulture)
-                ?? "<not set>");
+                ?? "<not set>").AppendLine();
             sb.AppendFormat("IdleTimeout: {0}s",
                 EventReceiverOptions.IdleTimeout?.TotalSeconds.ToString(CultureInfo.InvariantCulture)
                 ?? "<not set>");

@@ -107,5 +107,17 @@ namespace Ixdalin.Ace.EventPublisher
 
             return builder.Build();
         }
+
+        private static void ConfigureLogging(string logPath, string logFileName)
+        {
+            _fileAppender = new RollingFileAppender()
+            {
+                File = Path.Combine(logPath, logFileName),
+                Layout = new PatternLayout(LogPattern)
+            };
+            _fileAppender.ActivateOptions();
+            log4net.Config.BasicConfigurator.Configure(LogManager.GetRepository(Assembly.GetExecutingAssembly()), _fileAppender);
+            _logger = LogManager.GetLogger(typeof(Program));
+        }
     }
 }

@@ -1,10 +1,8 @@
 using Ixdalin.Ace.Common;
 using Ixdalin.Ace.EventPublisher.Configuration;
 using Confluent.Kafka;
-using Confluent.Kafka.Serialization;
 using System;
 using System.Collections.Generic;
-using System.Text;
 using System.Threading.Tasks;
 
 namespace Ixdalin.Ace.EventPublisher.Services
@@ -17,7 +15,8 @@ namespace Ixdalin.Ace.EventPublisher.Services
         private const string TOPIC = "AnomalyDetection.AccessEvents";
         private const string CLIENT_ID = "AnomalyDetection.AceEventProcessor";
         private readonly ISettingsProvider<KafkaBrokerOptions> _settingsProvider;
-        private Producer<Null, string> _producer;
+        private IProducer<Null, string> _producer;
+        private EventHandler<Error> _onError;
         private bool _disposed;
         private readonly object _sync = new object();
 
@@ -33,7 +32,7 @@ namespace Ixdalin.Ace.EventPublisher.Services
         /// <summary>
         /// Lazy getter of Producer.
         /// </summary>
-        public Producer<Null, string> Producer
+        public IProducer<Null, string> Producer
         {
             get
             {
@@ -58,13 +57,12 @@ namespace Ixdalin.Ace.EventPublisher.Services
         {
             add
             {
-                // Touching Producer here creates the producer, so subscribing or unsubscribing
-                // reads the settings store and can throw on a connection failure.
-                Producer.OnError += value;
+                // The producer's error handler raises the handlers added here.
+                _onError += value;
             }
             remove
             {
-                Producer.OnError -= value;
+                _onError -= value;
             }
         }
 
@@ -74,17 +72,11 @@ namespace Ixdalin.Ace.EventPublisher.Services
         public async Task<Message<Null, string>> PublishAsync(string message)
         {
             Guard.NotNull(message, nameof(message));
-            var result = await Producer.ProduceAsync(TOPIC, null, message);
-            // A null Error also counts as a failure, because null never equals NoError, so only an
-            // explicit NoError result is returned.
-            if (result.Error?.Code != ErrorCode.NoError)
-            {
-                // Delivery failures surface as exceptions to the awaiting caller rather than as a
-                // returned message with an error code.
-                throw new KafkaException(result.Error);
-            }
+            // Delivery failures surface as exceptions to the awaiting caller (ProduceException, a
+            // KafkaException) rather than as a returned message with an error code.
+            var result = await Producer.ProduceAsync(TOPIC, new Message<Null, string>() { Value = message });
 
-            return result;
+            return result.Message;
         }
 
         /// <summary>
@@ -111,25 +103,25 @@ namespace Ixdalin.Ace.EventPublisher.Services
             }
         }
 
-        private static Producer<Null, string> CreateProducer(KafkaBrokerOptions options)
+        private IProducer<Null, string> CreateProducer(KafkaBrokerOptions options)
         {
-            var producerConfig = new Dictionary<string, object>()
+            var producerConfig = new Dictionary<string, string>()
             {
                 ["bootstrap.servers"] = options.BootstrapServers,
                 ["client.id"] = CLIENT_ID,
 
                 // Retry policy is restricted to avoid double publishing. see https://github.com/edenhill/librdkafka/wiki/Retriable-vs-non-retriable-errors 
                 // https://github.com/edenhill/librdkafka/wiki/Message-delivery-semantics#ensuring-producer-side-reliability
-                ["retries"] = 0, 
-                ["default.topic.config"] = new Dictionary<string, object>()
-                {
-                    // Local message timeout. 
-                    ["message.timeout.ms"] = 60000
-                }
+                ["retries"] = "0", 
+                // Local message timeout. 
+                ["message.timeout.ms"] = "60000"
             };
 
             // Keys are typed Null, so no key serializer is given; values are sent as UTF-8 text.
-            return new Producer<Null, string>(producerConfig, null, new StringSerializer(Encoding.UTF8));
+            return new ProducerBuilder<Null, string>(producerConfig)
+                .SetValueSerializer(Serializers.Utf8)
+                .SetErrorHandler((producer, error) => _onError?.Invoke(this, error))
+                .Build();
         }
     }
 }
