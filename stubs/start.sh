@@ -21,5 +21,7 @@ master=127.0.0.1:$(grep -o 'Listening on [0-9.]* [0-9]*' "$work/nc.log" | cut -d
 sed -e "s/^PS_MASTER=.*/PS_MASTER=$master/" -e "s/^KafkaBootstrapServers=.*/KafkaBootstrapServers=$kafka/" \
     "$here/spc.ini" >"$work/spc.ini"
 export SPC_FILE=$work/spc.ini
+# The log number file goes to the application data folder, which .NET gives only where it exists.
+mkdir -p "${XDG_CONFIG_HOME:-$HOME/.config}"
 
 dotnet run --project "$here/../src"
