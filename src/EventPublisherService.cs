@@ -104,8 +104,14 @@ namespace Ixdalin.Ace.EventPublisher
 
             try
             {
-                StopSubscriptionAsync().Wait();
-                StopEventProcessorAsync().Wait();
+                try
+                {
+                    StopSubscriptionAsync().Wait();
+                }
+                finally
+                {
+                    StopEventProcessorAsync().Wait();
+                }
                 _logger.Info("ACE event publisher stopped successfully");
                 return true;
             }
@@ -188,9 +194,11 @@ namespace Ixdalin.Ace.EventPublisher
             {
                 _logger.Debug("Receiver canceled successfully");
             }
-
-            _receiverCts?.Dispose();
-            _eventSubscription?.Dispose();
+            finally
+            {
+                _receiverCts?.Dispose();
+                _eventSubscription?.Dispose();
+            }
 
             _logger.Debug("ACE event receiver stopped");
         }

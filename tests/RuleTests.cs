@@ -26,22 +26,22 @@ namespace Ixdalin.Ace.EventPublisher.Tests
             manager.Load();
             Assert.Equal(0, manager.LogNumber);
 
-            File.WriteAllText(path, "41");
+            File.WriteAllText(path, "4294967296");
             manager.Load();
-            Assert.Equal(41, manager.LogNumber);
+            Assert.Equal(4294967296, manager.LogNumber);
             File.Delete(path);
             manager.Save();
             Assert.False(File.Exists(path));
 
-            manager.LogNumber = 42;
+            manager.LogNumber = 4294967297;
             manager.Save();
-            Assert.Equal("42", File.ReadAllText(path));
+            Assert.Equal("4294967297", File.ReadAllText(path));
         }
 
         [Fact]
-        public void ProcessorMapsEventsInOrderAndAdvancesTheLogNumberOnlyOnDelivery()
+        public void ProcessorMapsEventsInOrderAndKeepsTheLogNumberBeforeTheFirstFailedPublish()
         {
-            var publisher = new FakePublisher() { Fails = message => message.Contains("\"3\"") };
+            var publisher = new FakePublisher() { Fails = message => message.Contains("\"2\"") };
             var logNumbers = new LogNumberManager(Path.Combine(Path.GetTempPath(), "unused"));
             var processor = new EventProcessor(publisher, logNumbers);
 
@@ -58,7 +58,7 @@ namespace Ixdalin.Ace.EventPublisher.Tests
             Assert.Equal("LOBBY", (string)messages[0]["destinationAreaId"]);
             Assert.Equal("Format", (string)messages[1]["eventText"]);
             Assert.Equal("1002", (string)messages[1]["personId"]);
-            Assert.Equal(2, logNumbers.LogNumber);
+            Assert.Equal(1, logNumbers.LogNumber);
         }
 
         [Fact]

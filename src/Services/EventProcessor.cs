@@ -25,6 +25,7 @@ namespace Ixdalin.Ace.EventPublisher.Services
         private readonly ILogNumberState _logNumberState;
         private readonly ITargetBlock<AceEvent> _processingMesh;
         private readonly JsonSerializer _jsonSerializer;
+        private bool _publishFailed;
 
         public EventProcessor(IKafkaTopicPublisher kafkaTopicPublisher, ILogNumberState logNumberState)
         {
@@ -52,7 +53,8 @@ namespace Ixdalin.Ace.EventPublisher.Services
                 t => Tuple.Create(t.Item1, PublishToKafkaAsync(t.Item2)));
 
             // Awaits each publish in arrival order, so the saved log number only moves forward
-            // through events that were delivered.
+            // through events that were delivered, and stops before the first one that failed, so a
+            // restart sends it again.
             var updateLogNumberStateOnSuccessAction = new ActionBlock<Tuple<long, Task>>(
                 t => UpdateLogNumberAfterPublishSucceededAsync(t.Item1, t.Item2));
 
@@ -170,11 +172,16 @@ namespace Ixdalin.Ace.EventPublisher.Services
             try
             {
                 await publishTask;
-                _logNumberState.LogNumber = logNumber;
+                if (!_publishFailed)
+                {
+                    _logNumberState.LogNumber = logNumber;
+                }
+
                 _logger.InfoFormat("Sent message lgnr={0}", logNumber);
             }
             catch (Exception e)
             {
+                _publishFailed = true;
                 _logger.ErrorFormat("Failed to send message lgnr={0}: {1}", logNumber, e.Message);
             }
         }

@@ -95,9 +95,9 @@ namespace Ixdalin.Ace.EventPublisher.Services
             // Guarded so a second Dispose call does not dispose the producer twice.
             if (disposing && !_disposed)
             {
-                // Goes through the lazy getter, so disposing an instance that never published
-                // first creates a producer just to dispose it.
-                Producer.Dispose();
+                // Skips the lazy getter, so disposing an instance that never published creates no
+                // producer.
+                _producer?.Dispose();
 
                 _disposed = true;
             }

@@ -46,9 +46,9 @@ namespace Ixdalin.Ace.EventPublisher.State
                 }
 
                 var str = File.ReadAllText(_path, System.Text.Encoding.UTF8);
-                // Parsed as uint, so a negative or non-numeric file content resets the number to 0
-                // and replay starts from 1.
-                if (!uint.TryParse(str, out var logNumber))
+                // A negative or non-numeric file content resets the number to 0 and replay starts
+                // from 1.
+                if (!long.TryParse(str, out var logNumber) || logNumber < 0)
                 {
                     _logger.WarnFormat("Failed to parse log number, defaulting to 0: {0}", str);
                     LogNumber = 0;
@@ -85,7 +85,7 @@ namespace Ixdalin.Ace.EventPublisher.State
                 try
                 {
                     // Ensure folder for file exists
-                    Directory.CreateDirectory(Path.GetDirectoryName(_path));
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path)));
 
                     // CreateText overwrites the file, so it always holds just the latest number.
                     using (var writer = File.CreateText(_path))
