@@ -114,10 +114,10 @@ namespace Ixdalin.Ace.EventPublisher.Services
 
             // FirstOrDefault on a missing key gives a default pair whose Value is null, which
             // IsNullOrEmpty skips.
-            var personIdKvp = keyValueMessage.OptionalItems.FirstOrDefault(kvp => kvp.Key == "persons.persid").Value;
-            if (!string.IsNullOrEmpty(personIdKvp))
+            var personId = keyValueMessage.OptionalItems.FirstOrDefault(kvp => kvp.Key == "persons.persid").Value;
+            if (!string.IsNullOrEmpty(personId))
             {
-                accessEvent.PersonId = personIdKvp;
+                accessEvent.PersonId = personId;
             }
 
             if (keyValueMessage.Items.TryGetValue("cards.cardid", out var credentialId))
